@@ -12,7 +12,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var pl = new Polyline { Closed = Closed, Elevation = Elevation };
             for (var i = 0; i < NumberOfVertices; i++)
-                pl.AddVertexAt(i, new Point2d(GetPoint3dAt(i).X, GetPoint3dAt(i).Y), 0, 0, 0);
+            {
+                var p = GetPoint3dAt(i);
+                pl.AddVertexAt(i, new Point2d(p.X, p.Y), 0, 0, 0);
+            }
             entitySet.Add(pl);
         }
     }
