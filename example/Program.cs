@@ -67,7 +67,10 @@ static void List(Database db)
             {
                 text += $" {(pl.Closed ? "closed" : "open")} {pl.Elevation}";
                 for (var i = 0; i < pl.NumberOfVertices; i++)
-                    text += $" {pl.GetPoint3dAt(i).X},{pl.GetPoint3dAt(i).Y}";
+                {
+                    var p = pl.GetPoint3dAt(i);
+                    text += $" {p.X},{p.Y}";
+                }
             }
             if (ent is TinSurface tin)
             {

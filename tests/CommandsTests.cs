@@ -56,7 +56,7 @@ public class CommandsTests
     private static double[] Vertices(Polyline pl)
     {
         return Enumerable.Range(0, pl.NumberOfVertices)
-            .SelectMany(i => new[] { pl.GetPoint3dAt(i).X, pl.GetPoint3dAt(i).Y }).ToArray();
+            .Select(pl.GetPoint3dAt).SelectMany(p => new[] { p.X, p.Y }).ToArray();
     }
 
     [Fact]
