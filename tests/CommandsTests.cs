@@ -124,10 +124,13 @@ public class CommandsTests
         Assert.Equal(2, ModelSpace().Count);
 
         var empty = Add(new AecContour(), true);
+        var locked = Add(new AecContour { Layer = "L" }, false, 0, 0, 1, 1);
+        db.LockedLayers.Add("L");
         Run(c => c.Aec2Pl(), "\n\n");
         Assert.NotNull(ConvertedFrom(contour));
+        Assert.Null(ConvertedFrom(locked));
         Assert.False(empty.IsErased);
-        Assert.Contains("Converted 1, skipped 1.", output.ToString());
+        Assert.Contains("Converted 1, skipped 2.", output.ToString());
     }
 
     [Fact]

@@ -26,6 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager { get; } = new TransactionManager();
         public ObjectId RegAppTableId { get; }
+        public HashSet<string> LockedLayers { get; } = new HashSet<string>();
         internal ObjectId ModelSpaceId { get; }
 
         internal ObjectId Add(DBObject obj)
@@ -58,7 +59,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
-            return id.Object ?? throw new ArgumentException("Null object id.");
+            var obj = id.Object ?? throw new ArgumentException("Null object id.");
+            if (mode == OpenMode.ForWrite && obj is Entity ent && obj.Database.LockedLayers.Contains(ent.Layer))
+                throw new InvalidOperationException("eOnLockedLayer");
+            return obj;
         }
 
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }

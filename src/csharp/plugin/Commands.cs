@@ -72,7 +72,7 @@ namespace DeAEC
                 {
                     try
                     {
-                        var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                        var ent = tr.GetObject(id, eraseOriginals ? OpenMode.ForWrite : OpenMode.ForRead) as Entity;
                         if (ent == null) { skipped++; continue; }
 
                         // ---- extract raw vertices ----
