@@ -1,16 +1,6 @@
 // Stand-in for the Civil 3D .NET API: a TIN surface records its contour definition; Civil 3D is not rebuilt, so nothing is triangulated.
 using Autodesk.AutoCAD.DatabaseServices;
 
-namespace Autodesk.Civil.ApplicationServices
-{
-    public static class CivilApplication
-    {
-        public static CivilDocument ActiveDocument => new CivilDocument();
-    }
-
-    public class CivilDocument { }
-}
-
 namespace Autodesk.Civil.DatabaseServices
 {
     public class TinSurface : Entity

@@ -383,7 +383,6 @@ namespace DeAEC
             var doc = Application.DocumentManager.MdiActiveDocument;
             var db = doc.Database;
             var ed = doc.Editor;
-            var civDoc = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
 
             // prompt user to pick entities
             var filter = new SelectionFilter(new[]
