@@ -411,12 +411,12 @@ namespace DeAEC
                 foreach (SelectedObject so in selRes.Value)
                     ids.Add(so.ObjectId);
 
-                // parameters: interval, separation, minLength, slopeDirection
-                double separation = 1.0;
-                double slopeDir = Math.PI / 45.0;  // 4 degrees
-                double minLength = 1e6;
-                double interval = 1.0;
-                tin.ContoursDefinition.AddContours(ids, interval, minLength, separation, slopeDir);
+                // parameters: mid-ordinate distance, maximum distance, weeding distance, weeding angle
+                double weedingDistance = 1.0;
+                double weedingAngle = Math.PI / 45.0;  // 4 degrees
+                double maximumDistance = 1e6;
+                double midOrdinateDistance = 1.0;
+                tin.ContoursDefinition.AddContours(ids, midOrdinateDistance, maximumDistance, weedingDistance, weedingAngle);
 
                 tr.Commit();
                 ed.WriteMessage($"\nSurface 'FROM_PLINES' built from {ids.Count} contours.");
