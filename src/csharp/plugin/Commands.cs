@@ -117,10 +117,7 @@ namespace DeAEC
                         StampSource(tr, pl, ent.Handle);
 
                         if (eraseOriginals)
-                        {
-                            var toErase = tr.GetObject(id, OpenMode.ForWrite) as Entity;
-                            if (toErase != null) toErase.Erase();
-                        }
+                            ent.Erase();
 
                         converted++;
                         vertsBefore += rawPts.Count;
