@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead, ForWrite }
 
-    public enum DxfCode { Operator = -4, Start = 0 }
+    public enum DxfCode { Operator = -4, Start = 0, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001 }
 
     public enum LineWeight { ByLayer = -1, LineWeight035 = 35 }
 

@@ -275,8 +275,8 @@ namespace DeAEC
             }
 
             pl.XData = new ResultBuffer(
-                new TypedValue(1001, "DEAEC"),
-                new TypedValue(1000, "src=" + src.ToString()));
+                new TypedValue((int)DxfCode.ExtendedDataRegAppName, "DEAEC"),
+                new TypedValue((int)DxfCode.ExtendedDataAsciiString, "src=" + src.ToString()));
         }
 
         // ------------------------------------------------------------------
